@@ -145,9 +145,10 @@ namespace TetrEnvironment
         IEnumerable<(int x, int y)> Cells(Piece p)
         {
             string shape = shapes[(int)p.Type - 1];
+            int size = p.Type == MinoType.I ? 4 : p.Type == MinoType.O ? 2 : 3;
             for (int k = 0; k < 8; k += 2)
             {
-                int x = shape[k] - '0', y = shape[k + 1] - '0', size = p.Type == MinoType.I ? 4 : p.Type == MinoType.O ? 2 : 3;
+                int x = shape[k] - '0', y = shape[k + 1] - '0';
                 for (int r = 0; r < p.R; r++)
                 {
                     (x, y) = (size - 1 - y, x);
@@ -209,10 +210,11 @@ namespace TetrEnvironment
             {
                 GarbageData garbage = GameData.pending[0].garbage;
                 GameData.pending.RemoveAt(0);
-                for (int n = 0; n < garbage.amt * 10; n++)
+                for (int n = 0; n < garbage.amt; n++)
                 {
-                    Array.Copy(board, 1, board, 0, 399);
-                    board[399] = n % 10 == garbage.column ? MinoType.Empty : MinoType.Garbage;
+                    Array.Copy(board, 10, board, 0, 390);
+                    Array.Fill(board, MinoType.Garbage, 390, 10);
+                    board[390 + garbage.column] = MinoType.Empty;
                 }
             }
             Spawn(TakeNext());
