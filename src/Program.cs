@@ -132,16 +132,16 @@ class Program
         // by ref to both calls.
         IReplayData replay_data = ReplayLoader.ParseReplay(ref content, Util.IsMulti(ref content) ? ReplayKind.Tetrio61Multi : ReplayKind.Tetrio61);
         Replay replay = new(replay_data);
-        List<string> replay_floodata = new();
+        List<string> game_datas = new();
         for (int i_game = 0; i_game < replay_data.GetGamesCount(); i_game++)
         {
             // Each game is loaded into the same Replay before its environments are read, so games
             // must be taken in order and read right away.
             replay.LoadGame(i_game);
-            replay_floodata.Add(GetGameData(replay.Environments));
+            game_datas.Add(GetGameData(replay.Environments));
         }
         // Booleans printed by ToString come out capitalised, so they are lowercased for JSON; the
         // plain Replace also changes any other "True"/"False" text, such as in a username.
-        File.WriteAllText(outputPath, $"[{string.Join(", ", replay_floodata)}]".Replace("True", "true").Replace("False", "false"));
+        File.WriteAllText(outputPath, $"[{string.Join(", ", game_datas)}]".Replace("True", "true").Replace("False", "false"));
     }
 }
